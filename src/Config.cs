@@ -3,6 +3,10 @@ using UnityEngine;
 
 namespace PortalPeek
 {
+    internal enum QualityPreset { Low, Medium, High, Ultra, Custom }
+
+    internal enum LoopMode { Crossfade, PingPong }
+
     internal static class Cfg
     {
         public static ConfigEntry<bool> Enabled, CaptureEnabled;

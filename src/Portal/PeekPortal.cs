@@ -269,6 +269,73 @@ namespace PortalPeek
             }
         }
 
+        // Shows the peek on the side facing the camera while this portal may show one, fading it
+        // in and out; fogs it like what stands around it and lets the Mistlands mist cover it.
+        private void UpdateView()
+        {
+            PeekAsset asset = Cfg.Enabled.Value && m_allowed ? ResolveAsset() : null;
+            bool show = asset != null && asset.Ready;
+            if (show)
+            {
+                m_shown = asset;
+            }
+            m_fade = Mathf.Clamp01(m_fade + (show ? 1f : -1f) * Time.deltaTime / FadeSeconds);
+            if (m_fade <= 0f)
+            {
+                m_shown = null;
+            }
+            m_showing = m_shown != null;
+
+            Camera cam = MainCamera();
+            int side = (bool)cam && Vector3.Dot(cam.transform.position - transform.position, transform.forward) < 0f ? -1 : 1;
+            SetSurfaceActive(0, m_showing && side > 0);
+            SetSurfaceActive(1, m_showing && side < 0);
+            ApplyFx(m_showing);
+            if (Time.time >= m_nextMistCheck)
+            {
+                m_nextMistCheck = Time.time + MistCheckSeconds;
+                m_inMist = Mister.InsideMister(transform.position);
+            }
+            PushSortBack(m_showing && m_inMist, cam);
+            if (!m_showing)
+            {
+                return;
+            }
+
+            m_material.color = new Color(1f, 1f, 1f, m_fade);
+            Color fog = RenderSettings.fogColor;
+            fog.a = FogAmount(Vector3.Distance(cam.transform.position, transform.position)) * m_fade;
+            m_fogMaterial.color = fog;
+            if (Cfg.Shimmer.Value > 0f)
+            {
+                m_surfaceMeshes[side > 0 ? 0 : 1]?.Animate(Time.time, Cfg.Shimmer.Value);
+            }
+        }
+
+        // In the mist, the surfaces sort as if they stood far behind, so the mist draws over them.
+        private void PushSortBack(bool push, Camera cam)
+        {
+            if (!push && !m_sortPushedBack)
+            {
+                return;
+            }
+            foreach (MeshRenderer r in m_surfaceRenderers)
+            {
+                if (!(bool)r)
+                {
+                    continue;
+                }
+                r.ResetBounds();
+                if (push)
+                {
+                    Bounds b = r.bounds;
+                    b.center += (b.center - cam.transform.position).normalized * MistSortDistance;
+                    r.bounds = b;
+                }
+            }
+            m_sortPushedBack = push;
+        }
+
         // Fog factor as Unity computes it for the current RenderSettings.
         private static float FogAmount(float distance)
         {

@@ -254,7 +254,7 @@ namespace PortalPeek
                 return 1;
             }
 
-            if (Cfg.Loop.Value == LoopMode.Entry && n >= 4)
+            if (Cfg.Loop.Value == LoopMode.Crossfade && n >= 4)
             {
                 // The first quarter plays once; after that the clip loops,
                 // with its end crossfaded into its start.
