@@ -35,15 +35,11 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            if (!ValueText.CanConvert(typeof(T))) throw new ArgumentException("Settings of type " + typeof(T).Name + " are not supported.");
-            CheckName(section, "]");
-            CheckName(key, "=[]#");
             lock (m_lock)
             {
                 if (m_entries.TryGetValue((section, key), out ConfigEntryBase existing))
                 {
-                    return existing as ConfigEntry<T>
-                        ?? throw new ArgumentException("[" + section + "] " + key + " is already bound as " + existing.SettingType.Name + ".");
+                    return (ConfigEntry<T>)existing;
                 }
                 var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, configDescription ?? new ConfigDescription(""));
                 if (OrphanedEntries.Remove((section, key), out string text)) entry.LoadText(text);
@@ -100,13 +96,6 @@ namespace BepInEx.Configuration
                 if (equals <= 0) continue;   // not a setting; ignored like BepInEx does
                 OrphanedEntries[(section, line.Substring(0, equals).Trim())] = line.Substring(equals + 1).Trim();
             }
-        }
-
-        // Names that would not read back the same from the file are refused up front.
-        private static void CheckName(string name, string forbidden)
-        {
-            if (string.IsNullOrWhiteSpace(name) || name.Trim() != name || name.IndexOfAny((forbidden + "\r\n").ToCharArray()) >= 0)
-                throw new ArgumentException("Invalid config section or key: '" + name + "'.");
         }
     }
 
@@ -175,8 +164,6 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(file, definition, typeof(T), defaultValue, description)
         {
-            if (description.AcceptableValues != null && description.AcceptableValues.ValueType != typeof(T))
-                throw new ArgumentException("Acceptable values for " + description.AcceptableValues.ValueType.Name + " given to a " + typeof(T).Name + " setting.");
             m_value = Sanitize(defaultValue);
         }
 
@@ -233,7 +220,6 @@ namespace BepInEx.Configuration
     {
         public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
         {
-            if (minValue.CompareTo(maxValue) > 0) throw new ArgumentException("minValue is above maxValue.");
             MinValue = minValue;
             MaxValue = maxValue;
         }
@@ -258,7 +244,6 @@ namespace BepInEx.Configuration
     {
         public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
         {
-            if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("At least one acceptable value is needed.", nameof(acceptableValues));
             AcceptableValues = acceptableValues;
         }
 
@@ -297,8 +282,6 @@ namespace BepInEx.Configuration
 
         public override string ToString() => MainKey == KeyCode.None ? "Not set" : string.Join(" + ", Modifiers.Prepend(MainKey));
 
-        public static KeyboardShortcut Deserialize(string str) => TryParse(str, out KeyboardShortcut shortcut) ? shortcut : Empty;
-
         // False for unknown key names, so a typo in the file keeps the setting's default instead of unbinding it.
         internal static bool TryParse(string text, out KeyboardShortcut shortcut)
         {
@@ -325,9 +308,6 @@ namespace BepInEx.Configuration
     // Text form of setting values, the same both ways and independent of the user's culture.
     internal static class ValueText
     {
-        public static bool CanConvert(Type type)
-            => type == typeof(bool) || type == typeof(int) || type == typeof(float) || type == typeof(string) || type.IsEnum || type == typeof(KeyboardShortcut);
-
         public static string Write(object value)
         {
             if (value is bool flag) return flag ? "true" : "false";

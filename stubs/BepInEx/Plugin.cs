@@ -32,8 +32,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             // Read from the subclass, as BepInEx does, so Logger and Config exist before Awake runs.
-            BepInPlugin info = GetType().GetCustomAttribute<BepInPlugin>()
-                ?? throw new InvalidOperationException(GetType().FullName + " has no [BepInPlugin] attribute.");
+            BepInPlugin info = GetType().GetCustomAttribute<BepInPlugin>();
             Logger = new ManualLogSource(info.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"), true);
         }
@@ -55,13 +54,8 @@ namespace HarmonyLib
 {
     public static class HarmonyXExtensions
     {
-        // HarmonyX's UnpatchSelf removes only the patches made under this instance's id. UnpatchAll() with no id would
-        // strip every mod's patches, so refuse rather than ever pass a null or empty id.
-        public static void UnpatchSelf(this Harmony harmony)
-        {
-            if (harmony == null) throw new ArgumentNullException(nameof(harmony));
-            if (string.IsNullOrEmpty(harmony.Id)) throw new InvalidOperationException("This Harmony instance has no id.");
-            harmony.UnpatchAll(harmony.Id);
-        }
+        // HarmonyX's UnpatchSelf removes only the patches made under this instance's id; UnpatchAll()
+        // with no id would strip every mod's patches.
+        public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
     }
 }

@@ -1,4 +1,6 @@
-// Stand-in for UnityEngine's math types (Vector2/3/4, Quaternion, Matrix4x4, Rect, Color, Color32, Bounds, Mathf): only the members Portal Peek and its host call, with real math.
+// Stand-in for UnityEngine's math types (Vector2/3/4, Quaternion,
+// Matrix4x4, Rect, Color, Color32, Bounds, Mathf): only the members Portal Peek and its host
+// call, with real math.
 
 namespace UnityEngine
 {
@@ -11,9 +13,6 @@ namespace UnityEngine
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
         public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-
-        public override string ToString() =>
-            string.Format(System.Globalization.CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
     }
 
     public struct Vector3
@@ -25,10 +24,8 @@ namespace UnityEngine
         public static Vector3 zero => new(0f, 0f, 0f);
         public static Vector3 one => new(1f, 1f, 1f);
         public static Vector3 forward => new(0f, 0f, 1f);
-        public static Vector3 back => new(0f, 0f, -1f);
         public static Vector3 right => new(1f, 0f, 0f);
         public static Vector3 up => new(0f, 1f, 0f);
-        public static Vector3 down => new(0f, -1f, 0f);
 
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => System.MathF.Sqrt(x * x + y * y + z * z);
@@ -45,11 +42,6 @@ namespace UnityEngine
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            return new(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
-        }
 
         public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
@@ -57,14 +49,6 @@ namespace UnityEngine
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator *(float d, Vector3 a) => new(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
-        public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
-        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
-
-        public override bool Equals(object obj) => obj is Vector3 v && x == v.x && y == v.y && z == v.z;
-        public override int GetHashCode() => System.HashCode.Combine(x, y, z);
-
-        public override string ToString() =>
-            string.Format(System.Globalization.CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
     }
 
     public struct Vector4
@@ -92,8 +76,6 @@ namespace UnityEngine
             return qy * qx * qz;
         }
 
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-
         public static Quaternion AngleAxis(float degrees, Vector3 axis)
         {
             Vector3 n = axis.normalized;
@@ -104,8 +86,6 @@ namespace UnityEngine
             float h = degrees * Mathf.Deg2Rad * 0.5f, s = System.MathF.Sin(h);
             return new(n.x * s, n.y * s, n.z * s, System.MathF.Cos(h));
         }
-
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
         public static Quaternion LookRotation(Vector3 forward, Vector3 up)
         {
@@ -216,31 +196,6 @@ namespace UnityEngine
         public float m20, m21, m22, m23;
         public float m30, m31, m32, m33;
 
-        public float this[int row, int column]
-        {
-            get => (row | column) >> 2 != 0 ? throw new System.IndexOutOfRangeException("Invalid matrix index!") : (row * 4 + column) switch
-            {
-                0 => m00, 1 => m01, 2 => m02, 3 => m03,
-                4 => m10, 5 => m11, 6 => m12, 7 => m13,
-                8 => m20, 9 => m21, 10 => m22, 11 => m23,
-                12 => m30, 13 => m31, 14 => m32, _ => m33,
-            };
-            set
-            {
-                if ((row | column) >> 2 != 0)
-                {
-                    throw new System.IndexOutOfRangeException("Invalid matrix index!");
-                }
-                switch (row * 4 + column)
-                {
-                    case 0: m00 = value; break; case 1: m01 = value; break; case 2: m02 = value; break; case 3: m03 = value; break;
-                    case 4: m10 = value; break; case 5: m11 = value; break; case 6: m12 = value; break; case 7: m13 = value; break;
-                    case 8: m20 = value; break; case 9: m21 = value; break; case 10: m22 = value; break; case 11: m23 = value; break;
-                    case 12: m30 = value; break; case 13: m31 = value; break; case 14: m32 = value; break; default: m33 = value; break;
-                }
-            }
-        }
-
         public static Matrix4x4 identity => new() { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
         public static Matrix4x4 Translate(Vector3 v) => new() { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f, m03 = v.x, m13 = v.y, m23 = v.z };
@@ -269,14 +224,6 @@ namespace UnityEngine
             m11 = 2f * zNear / (top - bottom), m12 = (top + bottom) / (top - bottom),
             m22 = -(zFar + zNear) / (zFar - zNear), m23 = -2f * zFar * zNear / (zFar - zNear),
             m32 = -1f, m33 = 0f,
-        };
-
-        public Matrix4x4 transpose => new()
-        {
-            m00 = m00, m01 = m10, m02 = m20, m03 = m30,
-            m10 = m01, m11 = m11, m12 = m21, m13 = m31,
-            m20 = m02, m21 = m12, m22 = m22, m23 = m32,
-            m30 = m03, m31 = m13, m32 = m23, m33 = m33,
         };
 
         // General inverse via 2x2 sub-determinants; a singular matrix gives the zero matrix (as in Unity).
@@ -336,12 +283,6 @@ namespace UnityEngine
             m33 = a.m30 * b.m03 + a.m31 * b.m13 + a.m32 * b.m23 + a.m33 * b.m33,
         };
 
-        public static Vector4 operator *(Matrix4x4 m, Vector4 v) => new(
-            m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w,
-            m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
-            m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
-            m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
-
         public Vector3 MultiplyPoint(Vector3 p)
         {
             float w = 1f / (m30 * p.x + m31 * p.y + m32 * p.z + m33);
@@ -350,16 +291,6 @@ namespace UnityEngine
                 m10 * p.x + m11 * p.y + m12 * p.z + m13,
                 m20 * p.x + m21 * p.y + m22 * p.z + m23) * w;
         }
-
-        public Vector3 MultiplyPoint3x4(Vector3 p) => new(
-            m00 * p.x + m01 * p.y + m02 * p.z + m03,
-            m10 * p.x + m11 * p.y + m12 * p.z + m13,
-            m20 * p.x + m21 * p.y + m22 * p.z + m23);
-
-        public Vector3 MultiplyVector(Vector3 v) => new(
-            m00 * v.x + m01 * v.y + m02 * v.z,
-            m10 * v.x + m11 * v.y + m12 * v.z,
-            m20 * v.x + m21 * v.y + m22 * v.z);
     }
 
     public struct Rect
@@ -386,7 +317,6 @@ namespace UnityEngine
         public float r, g, b, a;
 
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-        public Color(float r, float g, float b) : this(r, g, b, 1f) { }
 
         public static Color white => new(1f, 1f, 1f, 1f);
         public static Color black => new(0f, 0f, 0f, 1f);
@@ -395,9 +325,6 @@ namespace UnityEngine
         public static implicit operator Color32(Color c) => new(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
 
         private static byte ToByte(float v) => (byte)System.Math.Round(Mathf.Clamp01(v) * 255f);
-
-        public override string ToString() =>
-            string.Format(System.Globalization.CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
 
     public struct Color32
@@ -405,8 +332,6 @@ namespace UnityEngine
         public byte r, g, b, a;
 
         public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-
-        public static implicit operator Color(Color32 c) => new(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
     }
 
     public struct Bounds
@@ -415,9 +340,6 @@ namespace UnityEngine
 
         public Vector3 center { get; set; }
         public Vector3 size { get; set; }
-        public Vector3 extents => size * 0.5f;
-        public Vector3 min => center - extents;
-        public Vector3 max => center + extents;
     }
 
     public static class Mathf
@@ -425,11 +347,9 @@ namespace UnityEngine
         public const float PI = System.MathF.PI;
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
-        public const float Epsilon = float.Epsilon;
 
         public static int RoundToInt(float f) => (int)System.MathF.Round(f, System.MidpointRounding.ToEven);
         public static int CeilToInt(float f) => (int)System.MathF.Ceiling(f);
-        public static int FloorToInt(float f) => (int)System.MathF.Floor(f);
 
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
@@ -440,14 +360,11 @@ namespace UnityEngine
         public static float Min(float a, float b) => a < b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
 
-        public static float Abs(float f) => System.MathF.Abs(f);
-        public static float Sqrt(float f) => System.MathF.Sqrt(f);
         public static float Exp(float power) => System.MathF.Exp(power);
         public static float Cos(float f) => System.MathF.Cos(f);
         public static float Sin(float f) => System.MathF.Sin(f);
         public static float Tan(float f) => System.MathF.Tan(f);
         public static float Atan(float f) => System.MathF.Atan(f);
-        public static float Atan2(float y, float x) => System.MathF.Atan2(y, x);
 
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float Repeat(float t, float length) => Clamp(t - System.MathF.Floor(t / length) * length, 0f, length);

@@ -95,12 +95,12 @@ namespace UnityEngine
 
     public static class RenderSettings
     {
-        public static bool fog { get; set; }
-        public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
-        public static float fogStartDistance { get; set; }
-        public static float fogEndDistance { get; set; } = 300f;
-        public static float fogDensity { get; set; } = 0.01f;
-        public static Color fogColor { get; set; } = new Color(0.5f, 0.5f, 0.5f, 1f);
+        public static bool fog { get; }
+        public static FogMode fogMode { get; } = FogMode.ExponentialSquared;
+        public static float fogStartDistance { get; }
+        public static float fogEndDistance { get; } = 300f;
+        public static float fogDensity { get; } = 0.01f;
+        public static Color fogColor { get; } = new Color(0.5f, 0.5f, 0.5f, 1f);
     }
 
     public sealed class Shader : Object
