@@ -4,7 +4,6 @@
 // OnDestroy, OnWillRenderObject) are found by name, as Unity does.
 using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine
 {

@@ -191,15 +191,13 @@ namespace UnityEngine
 
     public sealed class Mesh : Object
     {
-        private List<int> m_triangles = new List<int>();
-
         public Vector3[] vertices { get; set; } = new Vector3[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
         public Color32[] colors32 { get; set; } = new Color32[0];
         public IndexFormat indexFormat { get; set; }
 
         public void MarkDynamic() { }
-        public void SetTriangles(List<int> triangles, int submesh) => m_triangles = new List<int>(triangles);
+        public void SetTriangles(List<int> triangles, int submesh) { }
         public void RecalculateBounds() { }
         public void UploadMeshData(bool markNoLongerReadable) { }
     }
