@@ -287,7 +287,7 @@ namespace PortalPeek
             m_showing = m_shown != null;
 
             Camera cam = MainCamera();
-            int side = (bool)cam && Vector3.Dot(cam.transform.position - transform.position, transform.forward) < 0f ? -1 : 1;
+            int side = (bool)cam ? SideFacing(cam) : 1;
             SetSurfaceActive(0, m_showing && side > 0);
             SetSurfaceActive(1, m_showing && side < 0);
             ApplyFx(m_showing);
@@ -311,6 +311,9 @@ namespace PortalPeek
                 m_surfaceMeshes[side > 0 ? 0 : 1]?.Animate(Time.time, Cfg.Shimmer.Value);
             }
         }
+
+        // +1 when the camera stands in front of the portal, -1 behind it.
+        private int SideFacing(Camera cam) => Vector3.Dot(cam.transform.position - transform.position, transform.forward) >= 0f ? 1 : -1;
 
         // In the mist, the surfaces sort as if they stood far behind, so the mist draws over them.
         private void PushSortBack(bool push, Camera cam)
@@ -571,8 +574,7 @@ namespace PortalPeek
                 return;
             }
             // Only the side facing the camera renders the peek.
-            int camSide = Vector3.Dot(cam.transform.position - transform.position, transform.forward) >= 0f ? 1 : -1;
-            if (camSide != side)
+            if (SideFacing(cam) != side)
             {
                 m_material.color = Color.clear;
                 m_fogMaterial.color = Color.clear;
