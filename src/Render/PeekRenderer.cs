@@ -12,6 +12,7 @@ namespace PortalPeek
 
         private static CommandBuffer s_commands;
         private static Material s_material;
+        private static Material s_depthMaterial;
         private static readonly MaterialPropertyBlock[] s_blocks = new MaterialPropertyBlock[PeekAsset.MaxLayers + 1];
         private static readonly Texture2D[] s_layers = new Texture2D[PeekAsset.MaxLayers];
         private static readonly float[] s_weights = new float[PeekAsset.MaxLayers];
@@ -40,6 +41,20 @@ namespace PortalPeek
                 s_commands.SetRenderTarget(target);
                 s_commands.ClearRenderTarget(true, true, Color.clear);
                 s_commands.SetViewProjectionMatrices(view, proj);
+                // The colour shader writes no depth: without this pass each cell's background would
+                // cover its foreground. The depth shader lays the nearest surfaces down first.
+                Shader depth = Shaders.Depth;
+                if ((bool)depth)
+                {
+                    if (!(bool)s_depthMaterial)
+                    {
+                        s_depthMaterial = new Material(depth);
+                        s_depthMaterial.name = "PortalPeek_Depth";
+                    }
+                    s_commands.DrawMesh(asset.SidesMesh, Matrix4x4.identity, s_depthMaterial, 0, 0, null);
+                    s_commands.DrawMesh(asset.ForwardMesh, Matrix4x4.identity, s_depthMaterial, 0, 0, null);
+                    s_commands.ClearRenderTarget(false, true, Color.clear);
+                }
                 s_commands.DrawMesh(asset.SidesMesh, Matrix4x4.identity, s_material, 0, 0, Block(0, asset.Sides, 1f));
                 int n = asset.Sample(Time.time, s_layers, s_weights);
                 float sum = 0f;
