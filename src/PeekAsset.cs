@@ -362,7 +362,6 @@ namespace PortalPeek
 
         private static MeshData[] BuildMeshData(Snapshot s)
         {
-            const int n = 5;
             int res = s.DepthRes;
             int vres = res + 1;
             int facePix = vres * vres;
@@ -372,7 +371,7 @@ namespace PortalPeek
 
             // The far depth of each point is the largest depth in its 3x3
             // neighbourhood on the same face.
-            for (int f = 0; f < n; f++)
+            for (int f = 0; f < CubeFaces.Count; f++)
             {
                 int b = f * facePix;
                 for (int v = 0; v <= res; v++)
@@ -398,7 +397,7 @@ namespace PortalPeek
             // too: give all of its points the nearest near depth and the
             // farthest far depth, so the faces meet without a gap.
             Dictionary<long, List<int>> sameRay = new Dictionary<long, List<int>>();
-            for (int f = 0; f < n; f++)
+            for (int f = 0; f < CubeFaces.Count; f++)
             {
                 for (int v = 0; v <= res; v++)
                 {
@@ -440,7 +439,7 @@ namespace PortalPeek
             }
 
             // The forward face on its own, the four side faces together.
-            return new[] { BuildGroup(s, near, far, 0, 1), BuildGroup(s, near, far, 1, n) };
+            return new[] { BuildGroup(s, near, far, 0, 1), BuildGroup(s, near, far, 1, CubeFaces.Count) };
         }
 
         private static long Key(int x, int y, int z)

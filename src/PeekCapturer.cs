@@ -291,14 +291,14 @@ internal static class PeekCapturer
             rig.SetActive(true);
 
             int side = depthRes + 1;
-            var depth = new float[5 * side * side];
+            var depth = new float[CubeFaces.Count * side * side];
             for (int i = 0; i < depth.Length; i++) depth[i] = maxDepth;
 
             // Primary path: per-pixel depth from a GPU re-render of each face.
             depthRig = DepthRig.Create(mainCam, rig.transform, depthRes, maxDepth, depth);
             if (depthRig != null)
             {
-                for (int f = 0; f < 5; f++)
+                for (int f = 0; f < CubeFaces.Count; f++)
                 {
                     if (!StillValid(session, portal, origin, out var depthWhy))
                     { Cancelled(key, depthWhy); yield break; }
@@ -314,7 +314,7 @@ internal static class PeekCapturer
             // Raycasts over every face, spread over several frames; the nearer of
             // the two results wins.
             int rowsPerSlice = Mathf.Max(1, RaysPerFrame / side);
-            for (int f = 0; f < 5; f++)
+            for (int f = 0; f < CubeFaces.Count; f++)
             for (int row = 0; row < side; row += rowsPerSlice)
             {
                 if (!StillValid(session, portal, origin, out var rayWhy))
@@ -329,7 +329,7 @@ internal static class PeekCapturer
             // The side faces render into ONE texture at fixed rects.
             int size = Snapshot.TextureSizeFor(faceSize);
             var sides = new FrameJob { Pixels = new byte[size * size * 4], Faces = 4 };
-            for (int f = 1; f < 5; f++)
+            for (int f = 1; f < CubeFaces.Count; f++)
             {
                 if (!StillValid(session, portal, origin, out var sideWhy))
                 { Cancelled(key, sideWhy); yield break; }
@@ -492,12 +492,12 @@ internal static class PeekCapturer
     {
         // At most two encodes in flight at once, so the encoder cannot fall
         // unboundedly behind the capture.
-        int running = (Running(sides) ? 1 : 0);
+        int running = Running(sides) ? 1 : 0;
         foreach (var j in jobs) if (Running(j)) running++;
-        if (running < 2 && StartEncode(sides, size)) running++;
+        if (running < MaxEncoders && StartEncode(sides, size)) running++;
         foreach (var j in jobs)
         {
-            if (running >= 2) break;
+            if (running >= MaxEncoders) break;
             if (StartEncode(j, size)) running++;
         }
     }
@@ -580,7 +580,7 @@ internal static class PeekCapturer
     const int RaysPerFrame = 1200;   // raycast budget per frame
     private const int RayBuffer = 32;
 
-    static readonly RaycastHit[] s_hits = new RaycastHit[32];
+    static readonly RaycastHit[] s_hits = new RaycastHit[RayBuffer];
     static readonly AccessTools.FieldRef<Player, GameObject> s_placementGhost = AccessTools.FieldRefAccess<Player, GameObject>("m_placementGhost");
     static readonly Stack<byte[]> s_pixelPool = new();
     private static readonly List<Light> s_hiddenLights = new();

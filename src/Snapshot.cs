@@ -116,7 +116,7 @@ namespace PortalPeek
                 if (s.DepthRes < 2 || s.DepthRes > 256) throw new InvalidDataException("bad depth resolution");
 
                 int depthCount = r.ReadInt32();
-                if (depthCount != 5 * s.SamplesPerFace) throw new InvalidDataException("bad depth length");
+                if (depthCount != CubeFaces.Count * s.SamplesPerFace) throw new InvalidDataException("bad depth length");
                 s.Depth = new float[depthCount];
                 for (int i = 0; i < depthCount; i++) s.Depth[i] = r.ReadUInt16() / 100f;
 
