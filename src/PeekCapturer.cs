@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using BepInEx;
 using HarmonyLib;
 using Unity.Collections;
 using UnityEngine;
@@ -348,13 +347,13 @@ internal static class PeekCapturer
                 // Frames are scheduled against the capture start, so a slow frame
                 // does not push every later one back.
                 while (Time.time < start + f / fps) yield return null;
-                if (!StillValid(session, portal, origin, out var tWhy))
+                if (!StillValid(session, portal, origin, out var frameWhy))
                 {
                     if (jobs.Count == 0 || session != s_session || ZNet.instance == null)
-                    { Cancelled(key, tWhy); yield break; }
+                    { Cancelled(key, frameWhy); yield break; }
 
                     // Keep the frames already captured and stop.
-                    PortalPeekPlugin.Log.LogInfo($"Capture of {key} cut short ({tWhy}), keeping {jobs.Count} frame(s).");
+                    PortalPeekPlugin.Log.LogInfo($"Capture of {key} cut short ({frameWhy}), keeping {jobs.Count} frame(s).");
                     cutShort = true;
                     break;
                 }
@@ -503,7 +502,7 @@ internal static class PeekCapturer
     }
 
 
-    static UnityEngine.Camera CopyCamera(Camera source, Transform parent, string name)
+    static Camera CopyCamera(Camera source, Transform parent, string name)
     {
         var go = new GameObject(name);
         go.transform.SetParent(parent, false);
@@ -525,8 +524,7 @@ internal static class PeekCapturer
     {
         // Every face renders into its own temporary texture and is copied into the
         // job's shared pixel buffer at this face's fixed rect.
-        int fs, fy, fx;
-        Snapshot.FaceRect(faceSize, face, out fx, out fy, out fs);
+        Snapshot.FaceRect(faceSize, face, out int fx, out int fy, out int fs);
 
         var dir = rot * CubeFaces.Rotation(face);
         float fov = Snapshot.FaceFov(fs);
@@ -559,7 +557,6 @@ internal static class PeekCapturer
         mainCam.Render();
         mainCam.targetTexture = null;
 
-        int fx0 = fx, fy0 = fy, fs0 = fs, w = width;
         AsyncGPUReadback.Request(tex, 0, TextureFormat.RGBA32, (AsyncGPUReadbackRequest req) =>
         {
             RenderTexture.ReleaseTemporary(tex);
@@ -567,10 +564,10 @@ internal static class PeekCapturer
             if (req.hasError) job.Failed = true;
             if (job.Failed || job.Pixels == null) return;   // the capture was abandoned either way; nobody reads them
             var data = req.GetData<byte>(0);
-            if (data.Length < fs0 * fs0 * 4) { job.Failed = true; return; }
-            int row = fs0 * 4;
-            for (int yy = 0; yy < fs0; yy++)
-                NativeArray<byte>.Copy(data, yy * row, job.Pixels, ((fy0 + yy) * w + fx0) * 4, row);
+            if (data.Length < fs * fs * 4) { job.Failed = true; return; }
+            int row = fs * 4;
+            for (int yy = 0; yy < fs; yy++)
+                NativeArray<byte>.Copy(data, yy * row, job.Pixels, ((fy + yy) * width + fx) * 4, row);
             job.FacesDone++;
         });
     }
@@ -698,7 +695,7 @@ internal static class PeekCapturer
 
         public static DepthRig Create(Camera main, Transform parent, int n, float maxDepth, float[] depth)
         {
-            var shader = PortalPeek.Shaders.Depth;
+            var shader = Shaders.Depth;
             if (!shader) return null;
 
             var go = new GameObject("Depth");
@@ -750,8 +747,6 @@ internal static class PeekCapturer
                 if (m_cam) m_cam.targetTexture = null;
             }
             m_requested++;
-            float[] depth = m_depth;
-            float maxDepth = m_maxDepth;
             AsyncGPUReadback.Request(tex, 0, TextureFormat.RGBA32, req =>
             {
                 RenderTexture.ReleaseTemporary(tex);
@@ -769,7 +764,7 @@ internal static class PeekCapturer
                     if (v >= 0.995f) continue;   // nothing was drawn here
                     float sr = CubeFaces.Dir(f, x * 2f / n - 1f, y * 2f / n - 1f).magnitude;
                     int k = f * cells + y * side + x;
-                    depth[k] = Mathf.Min(depth[k], v * maxDepth * sr);
+                    m_depth[k] = Mathf.Min(m_depth[k], v * m_maxDepth * sr);
                 }
             });
         }
