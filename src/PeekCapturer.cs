@@ -197,6 +197,7 @@ internal static class PeekCapturer
     }
 
     private const float ManualRange = 25f;
+    private const float LeaveMargin = 10f;   // metres past the capture range before a capture is cancelled
 
     private static void Notify(string text)
     {
@@ -234,7 +235,7 @@ internal static class PeekCapturer
             // Teleporting through the portal being captured is fine; any other teleport cancels.
             else if (local.IsTeleporting() && s_departing != portal) why = "player teleported";
             else if ((local.transform.position - origin).sqrMagnitude
-                     > Sq(Mathf.Max(Cfg.CaptureRadius.Value, ManualRange) + RetryAfterCancel))
+                     > Sq(Mathf.Max(Cfg.CaptureRadius.Value, ManualRange) + LeaveMargin))
                 why = "player left the area";
             else if (!ZoneSystem.instance || !ZoneSystem.instance.IsZoneLoaded(origin)) why = "area unloading";
         }
