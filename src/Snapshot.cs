@@ -14,7 +14,7 @@ namespace PortalPeek
 
         public long Version;
         public string Key;
-        public Vector3 Origin;         // world position of the capture point
+        public Vector3 Origin;         // capture point in the portal's local space
         public int FaceSize;           // pixels per side view; the forward view is twice this
         public int DepthRes;           // grid resolution per face
         public float Fps;
@@ -56,7 +56,7 @@ namespace PortalPeek
 
         public long HeldBytes()
         {
-            long total = 0 + (Sides != null ? Sides.Length : 0);
+            long total = Sides != null ? Sides.Length : 0;
             foreach (var f in Frames) if (f != null) total += f.Length;
             return total;
         }
