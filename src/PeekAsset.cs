@@ -25,7 +25,7 @@ namespace PortalPeek
         public Mesh SidesMesh   { get; private set; }
         public Texture2D Sides  { get; private set; }
         /// <summary>Frames uploaded so far, in order from the first.</summary>
-        public int Decoded { get; private set; } = 0;
+        public int Decoded { get; private set; }
         private int m_limit = int.MaxValue;          // frames from here on stay unloaded
         private float m_playStart = -1f;
 
@@ -162,9 +162,8 @@ namespace PortalPeek
             {
                 return true;
             }
-            Snapshot s = Snap;
             m_readIndex = index;
-            m_read = Task.Run(() => s.ReadImage(index));
+            m_read = Task.Run(() => Snap.ReadImage(index));
             return false;
         }
 
@@ -314,7 +313,7 @@ namespace PortalPeek
                     return count;
                 }
             }
-            if (count >= PeekAsset.MaxLayers)
+            if (count >= MaxLayers)
             {
                 return count;                   // cannot happen, but keep the array safe
             }
@@ -378,17 +377,17 @@ namespace PortalPeek
                 {
                     for (int u = 0; u <= res; u++)
                     {
-                        float nr = 0f;
+                        float farthest = 0f;
                         for (int dv = -1; dv <= 1; dv++)
                         {
                             for (int du = -1; du <= 1; du++)
                             {
                                 int uu = Mathf.Clamp(u + du, 0, res);
                                 int vv = Mathf.Clamp(v + dv, 0, res);
-                                nr = Mathf.Max(nr, s.Depth[b + vv * vres + uu]);
+                                farthest = Mathf.Max(farthest, s.Depth[b + vv * vres + uu]);
                             }
                         }
-                        far[b + v * vres + u] = nr;
+                        far[b + v * vres + u] = farthest;
                     }
                 }
             }
@@ -425,16 +424,16 @@ namespace PortalPeek
                 {
                     continue;
                 }
-                float m = float.MaxValue, fm = 0f;
+                float nearest = float.MaxValue, farthest = 0f;
                 foreach (int i in idx)
                 {
-                    m = Mathf.Min(m, near[i]);
-                    fm = Mathf.Max(fm, far[i]);
+                    nearest = Mathf.Min(nearest, near[i]);
+                    farthest = Mathf.Max(farthest, far[i]);
                 }
                 foreach (int i in idx)
                 {
-                    near[i] = m;
-                    far[i] = fm;
+                    near[i] = nearest;
+                    far[i] = farthest;
                 }
             }
 
@@ -464,22 +463,19 @@ namespace PortalPeek
                 Triangles = new List<int>(faces * res * res * 12)
             };
             float tex = s.TextureSize;
-            Color32 hdr = new Color32(255, 255, 255, 255);
-
-            int gap;
-            float inner;
+            Color32 white = new Color32(255, 255, 255, 255);
 
             // Each face gets a foreground grid at its near depths and a
             // background grid, pushed out a little, at its far depths; both
             // map onto the face's rectangle inside its gutter.
-            for (int pass = firstFace; pass < endFace; pass++)
+            for (int face = firstFace; face < endFace; face++)
             {
-                Snapshot.FaceRect(s.FaceSize, pass, out int ox, out int oy, out int r);
-                gap = Snapshot.Gutter(r);
-                inner = r - 2 * gap;
+                Snapshot.FaceRect(s.FaceSize, face, out int ox, out int oy, out int r);
+                int gap = Snapshot.Gutter(r);
+                float inner = r - 2 * gap;
 
-                int fb = pass * facePix;            // base index into far and near
-                int gb = (pass - firstFace) * facePix;    // base index into the mesh
+                int fb = face * facePix;            // base index into far and near
+                int gb = (face - firstFace) * facePix;    // base index into the mesh
 
                 for (int v = 0; v <= res; v++)
                 {
@@ -487,7 +483,7 @@ namespace PortalPeek
                     {
                         float cu = (float)u / res;
                         float cv = (float)v / res;
-                        Vector3 dir = CubeFaces.Dir(pass, cu * 2f - 1f, cv * 2f - 1f).normalized;
+                        Vector3 dir = CubeFaces.Dir(face, cu * 2f - 1f, cv * 2f - 1f).normalized;
                         int i = fb + v * vres + u;
                         int g = gb + v * vres + u;
                         Vector2 uv = new Vector2((ox + gap + cu * inner) / tex, (oy + gap + cv * inner) / tex);
@@ -496,7 +492,7 @@ namespace PortalPeek
                         m.Vertices[gridVerts + g] = s.Origin + dir * (far[i] * BackgroundPush);
 
                         m.Uvs[g] = m.Uvs[gridVerts + g] = uv;
-                        m.Colors[g] = m.Colors[gridVerts + g] = hdr;
+                        m.Colors[g] = m.Colors[gridVerts + g] = white;
                     }
                 }
 
