@@ -6,7 +6,7 @@ using UnityEngine.Rendering;
 namespace PortalPeek
 {
     // Shows, on a portal's opening, a view of the world at the portal it is connected to.
-    internal sealed partial class PeekPortal : MonoBehaviour
+    internal sealed class PeekPortal : MonoBehaviour
     {
         public static readonly List<PeekPortal> All = new List<PeekPortal>();
         // reused by UpdateBudget so it doesn't allocate every frame
@@ -241,11 +241,7 @@ namespace PortalPeek
             Vector3 eye = cam.transform.position;
             // Nearest first.
             s_sorted.Sort((a, b) =>
-            {
-                Vector3 av = a.transform.position - eye;
-                float ad = av.sqrMagnitude;
-                return ad.CompareTo((b.transform.position - eye).sqrMagnitude);
-            });
+                (a.transform.position - eye).sqrMagnitude.CompareTo((b.transform.position - eye).sqrMagnitude));
             for (int i = 0; i < s_sorted.Count && i < Cfg.MaxActiveViews; i++)
             {
                 s_sorted[i].m_allowed = true;
@@ -666,10 +662,10 @@ namespace PortalPeek
             public static SurfaceMesh Build(Opening o, int side, float edge)
             {
                 Rect r = o.Rect;
-                Vector2 Uv(Vector3 cm)
+                Vector2 Uv(Vector3 point)
                 {
-                    float xn = (cm.x - r.xMin) / r.width;
-                    return new Vector2(side > 0 ? 1f - xn : xn, (cm.y - r.yMin) / r.height);
+                    float xn = (point.x - r.xMin) / r.width;
+                    return new Vector2(side > 0 ? 1f - xn : xn, (point.y - r.yMin) / r.height);
                 }
                 int vertCount = Rings * Segments + 1;
                 SurfaceMesh sm = new SurfaceMesh
@@ -748,8 +744,8 @@ namespace PortalPeek
                     // The swirl is stronger towards the rim.
                     float weight = 0.45f + 0.55f * (r * r);
                     float rot = twist * r * r * r;
-                    Vector2 B = m_baseUv[v];
-                    Vector2 rel = B - m_centerUv;
+                    Vector2 baseUv = m_baseUv[v];
+                    Vector2 rel = baseUv - m_centerUv;
                     float c = Mathf.Cos(rot);
                     float s = Mathf.Sin(rot);
                     Vector2 twisted = new Vector2(rel.x * c - rel.y * s, rel.x * s + rel.y * c);
@@ -760,10 +756,10 @@ namespace PortalPeek
                         Mathf.Cos(time * 1.5f + r * 9f - a * 2f) +
                         0.5f * Mathf.Cos(time * 2.7f + r * 15f + a * 4f);
                     float rip =
-                        Mathf.Sin(time * 1.3f + B.y * 9f) +
-                        0.6f * Mathf.Sin(time * 2.1f - B.y * 14f + B.x * 3f);
+                        Mathf.Sin(time * 1.3f + baseUv.y * 9f) +
+                        0.6f * Mathf.Sin(time * 2.1f - baseUv.y * 14f + baseUv.x * 3f);
                     float tide =
-                        0.6f * Mathf.Sin(time * 1.1f + B.x * 8f - B.y * 4f);
+                        0.6f * Mathf.Sin(time * 1.1f + baseUv.x * 8f - baseUv.y * 4f);
                     m_uv[v] = m_centerUv + twisted
                         + new Vector2(wiggle, swish) * (swirl * weight)
                         + new Vector2(rip, tide) * wave;
