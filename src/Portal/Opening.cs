@@ -1,7 +1,5 @@
-using System;
-using HarmonyLib;
+using System.Globalization;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace PortalPeek
 {
@@ -32,14 +30,10 @@ namespace PortalPeek
                 }
                 string[] v = kv[1].Split(',');
                 if (v.Length == 4
-                    && float.TryParse(v[0], System.Globalization.NumberStyles.Float,
-                                      System.Globalization.CultureInfo.InvariantCulture, out float cx)
-                    && float.TryParse(v[1], System.Globalization.NumberStyles.Float,
-                                      System.Globalization.CultureInfo.InvariantCulture, out float cy)
-                    && float.TryParse(v[2], System.Globalization.NumberStyles.Float,
-                                      System.Globalization.CultureInfo.InvariantCulture, out float rx)
-                    && float.TryParse(v[3], System.Globalization.NumberStyles.Float,
-                                      System.Globalization.CultureInfo.InvariantCulture, out float ry)
+                    && float.TryParse(v[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float cx)
+                    && float.TryParse(v[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float cy)
+                    && float.TryParse(v[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float rx)
+                    && float.TryParse(v[3], NumberStyles.Float, CultureInfo.InvariantCulture, out float ry)
                     && rx > 0.1f && ry > 0.1f)
                 {
                     return new Opening { CenterX = cx, CenterY = cy, RadiusX = rx, RadiusY = ry };
