@@ -62,10 +62,10 @@ namespace PortalPeek
             Vector3 p = zdo.GetPosition();
             int yaw = Mathf.RoundToInt(zdo.GetRotation().eulerAngles.y) % 360;
             yaw = (yaw + 360) % 360;
-            return $"{(uint)zdo.GetPrefab():x8}_{R(p.x)}_{R(p.y)}_{R(p.z)}_{yaw}";
+            return $"{(uint)zdo.GetPrefab():x8}_{Bucket(p.x)}_{Bucket(p.y)}_{Bucket(p.z)}_{yaw}";
         }
 
-        private static int R(float v) => Mathf.RoundToInt(v * 10f); // 10 cm buckets
+        private static int Bucket(float v) => Mathf.RoundToInt(v * 10f); // 10 cm buckets
 
         public static bool IsValid(string key)
         {
