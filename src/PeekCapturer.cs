@@ -138,9 +138,9 @@ internal static class PeekCapturer
             s_seen.Add(id);
             if (!s_inRange.TryGetValue(id, out var track))
             {
-                var key0 = PortalKey.For(p.Zdo);
-                if (key0 == null) continue;
-                track = new InRange { Since = now, Key = key0 };
+                var newKey = PortalKey.For(p.Zdo);
+                if (newKey == null) continue;
+                track = new InRange { Since = now, Key = newKey };
                 s_inRange[id] = track;
                 continue;
             }
@@ -763,9 +763,9 @@ internal static class PeekCapturer
                     // Linear depth as a fraction of the far plane, split over two channels.
                     float v = data[p + 2] / 255f + data[p + 3] / 65025f;
                     if (v >= 0.995f) continue;   // nothing was drawn here
-                    float sr = CubeFaces.Dir(f, x * 2f / n - 1f, y * 2f / n - 1f).magnitude;
+                    float rayScale = CubeFaces.Dir(f, x * 2f / n - 1f, y * 2f / n - 1f).magnitude;
                     int k = f * cells + y * side + x;
-                    m_depth[k] = Mathf.Min(m_depth[k], v * m_maxDepth * sr);
+                    m_depth[k] = Mathf.Min(m_depth[k], v * m_maxDepth * rayScale);
                 }
             });
         }
